@@ -10,7 +10,7 @@ internal static class Ui
     internal static SolidColorBrush Brush(string hex) =>
         new((Color)ColorConverter.ConvertFromString(hex));
 
-    internal static TextBlock Text(string text, double size = 12, string color = "#EAF1FF") => new() { Text = text, FontSize = size, Foreground = Brush(color), VerticalAlignment = VerticalAlignment.Center };
+    internal static TextBlock Text(string text, double size = 12, string color = "#EAF1FF", bool strong = false) => new() { Text = text, FontSize = size, Foreground = Brush(color), VerticalAlignment = VerticalAlignment.Center, FontWeight = strong ? FontWeights.Bold : FontWeights.Normal };
 
     internal static Button Button(string text, Action action, string? tooltip = null)
     {

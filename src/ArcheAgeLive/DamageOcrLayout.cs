@@ -1,3 +1,4 @@
+using System.Drawing;
 internal static class DamageLines
 {
     internal static IEnumerable<(Rectangle Bounds, Rectangle[] Members)> Split(Rectangle group, Rectangle[] members, bool separate)

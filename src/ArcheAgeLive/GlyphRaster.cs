@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 

@@ -8,6 +8,7 @@ namespace ArcheAgeLive;
 
 internal static class Native
 {
+    internal const int WM_HOTKEY = 0x0312;
     [DllImport("user32.dll")] private static extern IntPtr GetForegroundWindow();
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr h, out uint pid);
     [DllImport("user32.dll")] private static extern bool GetClientRect(IntPtr h, out Rect rect);

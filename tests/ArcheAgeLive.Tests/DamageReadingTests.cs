@@ -1,0 +1,50 @@
+using System.Drawing;
+using System.Drawing.Text;
+using Tesseract;
+using Xunit;
+
+namespace ArcheAgeLive.Tests;
+
+public class DamageReadingTests
+{
+    internal static TesseractEngine Engine()
+    {
+        var engine = new TesseractEngine(Path.Combine(AppContext.BaseDirectory, "tessdata"), "eng", EngineMode.LstmOnly);
+        engine.SetVariable("tessedit_char_whitelist", "0123456789");
+        return engine;
+    }
+
+    // A zone as the game shows it: dark background, numbers in the damage colours.
+    internal static Bitmap Frame(params (string Text, Color Color, int X, int Y, float Size)[] numbers)
+    {
+        var image = new Bitmap(360, 200);
+        using var graphics = Graphics.FromImage(image);
+        graphics.Clear(Color.FromArgb(20, 24, 32));
+        graphics.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
+        using var font = new Font("DejaVu Sans", 1, FontStyle.Bold);
+        foreach (var (text, color, x, y, size) in numbers)
+        {
+            using var sized = new Font(font.FontFamily, size, FontStyle.Bold, GraphicsUnit.Pixel);
+            using var brush = new SolidBrush(color);
+            graphics.DrawString(text, sized, brush, x, y);
+        }
+        return image;
+    }
+
+    internal static readonly Color Gold = Color.FromArgb(240, 196, 70), White = Color.FromArgb(245, 245, 240);
+
+    [Fact]
+    public void FramesReadOnScreenBecomeHits()
+    {
+        using var engine = Engine();
+        var tracker = new HitTracker();
+        for (var i = 0; i < 8; i++)
+        {
+            using var image = Frame(("4827", Gold, 30, 120 - 3 * i, 30), ("356", White, 200, 130 - 3 * i, 30));
+            var values = Digits.Read(image, engine).ToArray();
+            tracker.Observe(i * 50, values);
+        }
+        tracker.Flush();
+        Assert.Equal(new[] { (4827, true), (356, false) }, tracker.Hits.OrderByDescending(h => h.Value).Select(h => (h.Value, h.Critical)));
+    }
+}
