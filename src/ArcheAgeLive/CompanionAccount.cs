@@ -16,6 +16,12 @@ internal sealed class CompanionAccount : IDisposable
     internal string Username { get; private set; }="Non connecté";
     internal bool Connected=>token!=null;
     internal event Action? Changed;
+    internal CompanionAccount()
+    {
+        http=new();file=Path.Combine(Store.Folder,"account.token");
+        try{var saved=System.Text.Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(file),Entropy,DataProtectionScope.CurrentUser));if(Valid(saved))token=saved;}
+        catch(Exception ex)when(ex is IOException or UnauthorizedAccessException or CryptographicException){}
+    }
     internal static bool Valid(string? value)=>value!=null&&System.Text.RegularExpressions.Regex.IsMatch(value,"^olm_[a-f0-9-]{73}$");
     internal static (string State,string Secret,string Challenge) Pair()
     {
