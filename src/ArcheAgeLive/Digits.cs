@@ -169,9 +169,9 @@ static class Digits
                                         x < Math.Min(w, xCenter + 65); x++)
                                 {
                                     var offset = y * data.Stride + x * 4;
-                                    var blueEdge = bytes[offset + 2];
+                                    var blueEdge = bytes[offset];
                                     var green = bytes[offset + 1];
-                                    var red = bytes[offset];
+                                    var red = bytes[offset + 2];
                                     blue = blueEdge > 65 &&
                                         blueEdge > green * 1.5 &&
                                         blueEdge > red * 1.3 ? blue + 1 : 0;
