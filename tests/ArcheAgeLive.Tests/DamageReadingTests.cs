@@ -52,7 +52,7 @@ public class DamageReadingTests
     public void SmallWhiteCellAboveATooltipEdgeIsNotRead()
     {
         using var engine = Engine();
-        foreach (var (edge, read) in new[] { (Color.FromArgb(40, 60, 200), false), (Color.FromArgb(100, 100, 100), true) })
+        foreach (var (edge, read) in new[] { (Color.FromArgb(70, 90, 220), false), (Color.FromArgb(100, 100, 100), true) })
         {
             using var image = new Bitmap(200, 120);
             using (var graphics = Graphics.FromImage(image))

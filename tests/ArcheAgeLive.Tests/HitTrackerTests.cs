@@ -29,11 +29,11 @@ public class HitTrackerTests
     public void FloatingNumberIsVisibleBeforeItCompletes()
     {
         var tracker = new HitTracker();
-        tracker.Observe(0, [R(900, top: 100, width: 60), R(400, left: 300)]);
-        tracker.Observe(50, [R(900, top: 96, width: 54), R(400, left: 300)]);
-        tracker.Observe(100, [R(900, top: 92, width: 46), R(400, left: 300)]);
+        tracker.Observe(0, [R(90, top: 100, width: 60), R(400, left: 300)]);
+        tracker.Observe(50, [R(90, top: 96, width: 54), R(400, left: 300)]);
+        tracker.Observe(100, [R(90, top: 92, width: 46), R(400, left: 300)]);
         Assert.Empty(tracker.Hits);
-        Assert.Equal(900, Assert.Single(tracker.VisibleHits()).Value);
+        Assert.Equal(90, Assert.Single(tracker.VisibleHits()).Value);
     }
 
     [Fact]
@@ -41,8 +41,9 @@ public class HitTrackerTests
     {
         var tracker = new HitTracker();
         tracker.Observe(0, [R(7), R(500, left: 300)]);
-        tracker.Observe(50, [R(500, left: 300), R(800, left: 600)], allowNew: false);
-        tracker.Observe(100, [R(800, left: 600)], allowNew: false);
+        tracker.Observe(50, [R(500, left: 300), R(500, left: 900)], allowNew: false);
+        tracker.Observe(100, [R(800, left: 300)], allowNew: false);
+        tracker.Observe(150, [R(800, left: 300)], allowNew: false);
         tracker.Flush();
         Assert.Equal(1, tracker.IgnoredSmall);
         var hit = Assert.Single(tracker.Hits);

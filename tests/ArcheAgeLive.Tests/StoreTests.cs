@@ -48,6 +48,9 @@ public class StoreTests
         Store.SaveHistory(fights);
         var kept = Store.LoadHistory();
         Assert.Equal(fights.Take(30).Select(f => (f.Id, f.Total)), kept.Select(f => (f.Id, f.Total)));
+        Assert.DoesNotContain("combat-30", File.ReadAllText(Path.Combine(Store.Folder, "history.json")));
+        Store.Write("history.json", fights);
+        Assert.Equal(30, Store.LoadHistory().Count);
     }
 
     [Fact]
@@ -56,8 +59,8 @@ public class StoreTests
         List<DamageHit> hits = [Hit(0, 100, true), Hit(1000, 200), Hit(3000, 300, true)];
         var fight = new Fight("combat", "Aeris", DateTimeOffset.Now, 4, hits, 0, 10, "");
         Assert.Equal((600L, 150.0, 2), (fight.Total, fight.Dps, fight.Criticals));
-        Assert.Equal(150, new ReadingState(4, hits, 0, 10, "").Dps);
         Assert.Equal(300, (fight with { Hits = [Hit(3500, 300)] }).Dps);
+        Assert.Equal((150, 300), (new ReadingState(4, hits, 0, 10, "").Dps, new ReadingState(4, [Hit(3500, 300)], 0, 10, "").Dps));
         Assert.Equal(0, (fight with { Hits = [] }).Dps);
     }
 }
