@@ -21,12 +21,11 @@ public class DamageReadingTests
         using var graphics = Graphics.FromImage(image);
         graphics.Clear(Color.FromArgb(20, 24, 32));
         graphics.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
-        using var font = new Font("DejaVu Sans", 1, FontStyle.Bold);
         foreach (var (text, color, x, y, size) in numbers)
         {
-            using var sized = new Font(font.FontFamily, size, FontStyle.Bold, GraphicsUnit.Pixel);
+            using var font = new Font("DejaVu Sans", size, FontStyle.Bold, GraphicsUnit.Pixel);
             using var brush = new SolidBrush(color);
-            graphics.DrawString(text, sized, brush, x, y);
+            graphics.DrawString(text, font, brush, x, y);
         }
         return image;
     }
