@@ -21,7 +21,7 @@ internal sealed class CharacterOcr : IDisposable
 
     internal static string NameFromText(string text)
     {
-        string[] matches=Regex.Matches(text,"[\\p{L}][\\p{L}\\p{N}''_-]{1,31}").Select(m=>m.Value).ToArray();
+        string[] matches=Regex.Matches(text,"[\\p{L}][\\p{L}\\p{N}'’_-]{1,31}").Select(m=>m.Value).ToArray();
         return matches.Length==1?matches[0]:"";
     }
 

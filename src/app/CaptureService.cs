@@ -313,7 +313,7 @@ sealed class CaptureService : IDisposable
                 value.Character));
             Finished?.Invoke(value);
         }
-        if (failed) throw new InvalidOperationException("La lecture automatique a été arrêtée après une erreur.");
+        if (failed) cancellation?.Cancel();
         return sessionHadContent;
     }
 

@@ -27,5 +27,6 @@ public class CharacterOcrTests
         using (var other = Region("Inventory", 220, 28, 16))
             Assert.Equal((false, null), reader.Read(other, name, level));
         Assert.Equal("", CharacterOcr.NameFromText("Eldrinor Varn"));
+        Assert.Equal("O’Varn", CharacterOcr.NameFromText("O’Varn"));
     }
 }
