@@ -28,11 +28,8 @@ static class Digits
     {
         OcrCalls = CacheHits = 0;
 
-        using var source = image.PixelFormat == System.Drawing.Imaging.
-            PixelFormat.Format32bppArgb ? null
-            : new Bitmap(image.Width, image.Height,
-                System.Drawing.Imaging.PixelFormat.
-                    Format32bppArgb);
+        using var source = image.PixelFormat == PixelFormat.Format32bppArgb ? null
+            : new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
         if (source != null)
             using (var graphics = Graphics.FromImage(source))
                 graphics.DrawImageUnscaled(image, 0, 0);
@@ -41,7 +38,7 @@ static class Digits
         var data = readable.LockBits(
             new Rectangle(Point.Empty, readable.Size),
             ImageLockMode.ReadOnly,
-            System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            PixelFormat.Format32bppArgb);
         var length = data.Stride * data.Height;
         var bytes = ArrayPool<byte>.Shared.Rent(length);
         try
@@ -158,32 +155,32 @@ static class Digits
                         if (color == "white" && box.Height <= 18 &&
                             box.Width <= 32)
                         {
-                            var tooltipBlueEdge = false;
+                            var tooltip = false;
                             var xCenter = box.Left + box.Width / 2;
                             for (var y = box.Bottom + 4;
                                     y < Math.Min(h, box.Bottom + 30) &&
-                                    !tooltipBlueEdge; y++)
+                                    !tooltip; y++)
                             {
-                                var blue = 0; var notWhite = 0;
+                                var blueRun = 0; var darkRun = 0;
                                 for (var x = Math.Max(0, xCenter - 65);
                                         x < Math.Min(w, xCenter + 65); x++)
                                 {
                                     var offset = y * data.Stride + x * 4;
-                                    var blueEdge = bytes[offset];
+                                    var blue = bytes[offset];
                                     var green = bytes[offset + 1];
                                     var red = bytes[offset + 2];
-                                    blue = blueEdge > 65 &&
-                                        blueEdge > green * 1.5 &&
-                                        blueEdge > red * 1.3 ? blue + 1 : 0;
-                                    notWhite = blueEdge < 65 && green < 65 &&
-                                        red < 65 ? notWhite + 1 : 0;
-                                    if (blue >= 24 || notWhite >= 40)
+                                    blueRun = blue > 65 &&
+                                        blue > green * 1.5 &&
+                                        blue > red * 1.3 ? blueRun + 1 : 0;
+                                    darkRun = blue < 65 && green < 65 &&
+                                        red < 65 ? darkRun + 1 : 0;
+                                    if (blueRun >= 24 || darkRun >= 40)
                                     {
-                                        tooltipBlueEdge = true; break;
+                                        tooltip = true; break;
                                     }
                                 }
                             }
-                            if (tooltipBlueEdge) continue;
+                            if (tooltip) continue;
                         }
                         var content = box;
                         // With three or more parts, trim the cell to the
@@ -237,11 +234,11 @@ static class Digits
                             Cache[key] = new CachedGlyph(
                                 shape, value, confidence);
                         }
-                        var baseline = 8; var padding = 3;
+                        var pad = 8; var scale = 3;
                         using var output = GlyphRaster.Render(shape,
-                            content.Width, content.Height, baseline, padding);
+                            content.Width, content.Height, pad, scale);
                         using var stream = new MemoryStream();
-                        output.Save(stream, System.Drawing.Imaging.ImageFormat.Bmp);
+                        output.Save(stream, ImageFormat.Bmp);
                         using var pix = Pix.LoadFromMemory(stream.ToArray());
 
                         var candidates = new List<(int Value, float Confidence)>();
@@ -272,9 +269,9 @@ static class Digits
                         {
                             if (candidates.Any(c => c.Confidence >= .8f)) break;
                             using var native = GlyphRaster.Render(shape,
-                                content.Width, content.Height, baseline, retryScale);
+                                content.Width, content.Height, pad, retryScale);
                             using var nativeStream = new MemoryStream();
-                            native.Save(nativeStream, System.Drawing.Imaging.ImageFormat.Bmp);
+                            native.Save(nativeStream, ImageFormat.Bmp);
                             using var nativePix = Pix.LoadFromMemory(
                                 nativeStream.ToArray());
                             OcrCalls++;
@@ -288,7 +285,7 @@ static class Digits
                                 confidence >= (retryScale == 1 ? .8f : .6f))
                                 candidates.Add((parsed, confidence));
                         }
-                        if (Debug) output.Save(System.IO.Path.Combine(
+                        if (Debug) output.Save(Path.Combine(
                             "ArcheAge-Dps-Test/Diagnostics", $"digit-{color}-{content.X}-{content.Y}.png"));
                         if (candidates.Count == 0)
                             Remember(null, 0);
