@@ -200,7 +200,7 @@ sealed class CaptureService : IDisposable
                         break;
                     }
                 }
-                string? image1 = null;
+                string? imageName = null;
                 var candidate = o.Automatic && automatic.First == null;
                 int digitsMilliseconds = (int)digits.ElapsedMilliseconds;
                 if (o.Diagnostic)
@@ -225,11 +225,11 @@ sealed class CaptureService : IDisposable
                         }
                         if (frames % 2 == 0 && bytes < 32L * 1024 * 1024)
                         {
-                            using var ms = new MemoryStream();
-                            image.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                            image1 = Image(elapsedMilliseconds, ms.ToArray());
+                            using var memory = new MemoryStream();
+                            image.Save(memory, System.Drawing.Imaging.ImageFormat.Jpeg);
+                            imageName = Image(elapsedMilliseconds, memory.ToArray());
                         }
-                        Frame(elapsedMilliseconds, values, digitsMilliseconds, image1);
+                        Frame(elapsedMilliseconds, values, digitsMilliseconds, imageName);
                         diagnosticFrames++;
                     }
                 }
