@@ -127,7 +127,7 @@ internal sealed class WindowAnchoring
          Point pixels = window.PointToScreen(new Point(0, 0));
          Point far = window.PointToScreen(new Point(window.ActualWidth, window.ActualHeight));
          DpiScale dpi = VisualTreeHelper.GetDpi(window);
-         (WindowAnchorPlacement placed, PointF delta) = WindowAnchorPlacement.Snap(
+         (WindowAnchorPlacement placed, PointF location) = WindowAnchorPlacement.Snap(
             new RectangleF((float)pixels.X, (float)pixels.Y, (float)(far.X - pixels.X), (float)(far.Y - pixels.Y)),
             client,
             (float)(20 * dpi.DpiScaleX));
@@ -135,7 +135,7 @@ internal sealed class WindowAnchoring
          {
             placement = placed;
             attached[window] = placement;
-            Move(window, delta);
+            Move(window, location);
          }
       }
 

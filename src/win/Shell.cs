@@ -40,7 +40,7 @@ sealed class Shell : Window
     internal MeterPanel? Meter;
     private SettingsPanel? settings;
     private HistoryPanel? history;
-    private readonly Border surface = new Border { CornerRadius = new CornerRadius(10), Padding = new Thickness(7, 3, 7, 3), BorderBrush = (Brush)Ui.Brush("#55657B98"), BorderThickness = new Thickness(1) };
+    private readonly Border surface = new Border { CornerRadius = new CornerRadius(10), Padding = new Thickness(7, 3, 7, 3), BorderBrush = Ui.Brush("#55657B98"), BorderThickness = new Thickness(1) };
     private readonly TextBlock clock = Ui.Text("", 10, "#B8C5E7"), state = Ui.Text("PRÊT", 9, "#72C9B4");
     private readonly DispatcherTimer heartbeat = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly DispatcherTimer displayTimer = new() { Interval = TimeSpan.FromMilliseconds(75) };
@@ -84,9 +84,9 @@ sealed class Shell : Window
             hwnd = new WindowInteropHelper(this).Handle;
             HwndSource.FromHwnd(hwnd)?.AddHook(HotKey);
             // MOD_NOREPEAT | MOD_CONTROL | MOD_SHIFT
-            var left = Native.RegisterHotKey(hwnd, 1, 0x4006u, (uint)'L');
+            var hide = Native.RegisterHotKey(hwnd, 1, 0x4006u, (uint)'L');
             var pause = Native.RegisterHotKey(hwnd, 2, 0x4006u, (uint)'P');
-            ShortcutsAvailable = left && pause;
+            ShortcutsAvailable = hide && pause;
         };
         LocationChanged += (_, _) => UpdateExcluded();
         IsVisibleChanged += (_, _) => UpdateExcluded();
@@ -116,20 +116,20 @@ sealed class Shell : Window
         if (state.Parent is Panel oldParentForState) oldParentForState.Children.Remove(state);
         surface.Padding = new Thickness(4, 1, 4, 1); surface.CornerRadius = new CornerRadius(7); surface.BorderThickness = new Thickness(0);
         var grip = new UniformGrid { Rows = 3, Columns = 3, Width = 10, Height = 12, Margin = new Thickness(2, 4, 6, 4), Cursor = Cursors.SizeAll, ToolTip = "Déplacer la barre" };
-        for (var i = 0; i < 9; i++) grip.Children.Add(new Ellipse { Width = 2.1, Height = 2.1, Fill = (Brush)Ui.Brush("#D6DDEB") });
+        for (var i = 0; i < 9; i++) grip.Children.Add(new Ellipse { Width = 2.1, Height = 2.1, Fill = Ui.Brush("#D6DDEB") });
         grip.MouseLeftButtonDown += DragBar;
         var p = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         p.Children.Add(grip);
         var orb = new Image { Source = new BitmapImage(new Uri(Path.Combine(AppContext.BaseDirectory, "Assets", "Obronex.png"))), Width = 22, Height = 22, Margin = new Thickness(1, 0, 5, 0), ToolTip = "ArcheAgeLive · Obronex", Cursor = Cursors.SizeAll };
         orb.MouseLeftButtonDown += DragBar;
-        p.Children.Add(orb); var meter = Ui.Icon("meter", ToggleMeter, "DPS Meter"); meter.Background = (Brush)Ui.Brush("#553B4C78"); p.Children.Add(meter);
+        p.Children.Add(orb); var meter = Ui.Icon("meter", ToggleMeter, "DPS Meter"); meter.Background = Ui.Brush("#553B4C78"); p.Children.Add(meter);
         p.Children.Add(Ui.Icon("history", OpenHistory, "Historique des combats"));
         captureButton = Ui.Icon(Capture.Paused ? "play" : "pause", Pause, "Pause / reprendre la détection"); p.Children.Add(captureButton);
         var heart = new Grid { Height = 24, Margin = new Thickness(7, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
         clock.VerticalAlignment = VerticalAlignment.Center;
         clock.TextAlignment = TextAlignment.Center;
         clock.FontSize = 11;
-        clock.Foreground = (Brush)Ui.Brush("#9FACFE");
+        clock.Foreground = Ui.Brush("#9FACFE");
         clock.FontWeight = FontWeights.SemiBold;
         heart.Children.Add(clock);
         p.Children.Add(heart);
@@ -196,7 +196,7 @@ sealed class Shell : Window
     private void UpdateBar()
     {
         state.Text = Capture.Running ? (Capture.Paused ? "PAUSE" : Options.AutoDetect ? "AUTO · BÊTA" : "EN COURS") : "PRÊT · BÊTA";
-        state.Foreground = (Brush)Ui.Brush(Capture.Running ? "#80D5BF" : "#B9C6E6");
+        state.Foreground = Ui.Brush(Capture.Running ? "#80D5BF" : "#B9C6E6");
     }
 
     internal void ToggleCapture()
@@ -250,7 +250,7 @@ sealed class Shell : Window
     {
         if (selectingZone) return;
         selectingZone = true;
-        var was = Capture.Running; var suspended = autoSuspended; autoSuspended = true; Capture.Stop();
+        var wasRunning = Capture.Running; var suspended = autoSuspended; autoSuspended = true; Capture.Stop();
         var windows = Array.Empty<Window>();
         try
         {
@@ -274,7 +274,7 @@ sealed class Shell : Window
                 foreach (var w in windows) w.Show();
                 UpdateExcluded();
                 Meter!.Render(Latest);
-                if (was) Start();
+                if (wasRunning) Start();
             }
         }
     }
