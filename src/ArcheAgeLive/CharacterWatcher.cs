@@ -12,7 +12,7 @@ internal sealed class CharacterWatcher : IDisposable
     private readonly CancellationTokenSource stop=new();private Task? worker;
     public event Action<string>? Recognized;public event Action<bool>? PanelChanged;
     public void Start(Func<bool> enabled,Func<Rectangle[]> excluded)=>worker=Task.Run(async()=>{
-        CharacterOcr? reader=null;string? previous=null;string? accepted=null;var attempts=0;bool visible=false;
+        CharacterOcr? reader=null;string? previous=null;string? accepted=null;var attempts=0;
         try{while(!stop.IsCancellationRequested){bool panel=false;
             try{
                 if(enabled()&&Native.GameForeground()&&Native.GameBounds() is {} b&&b.Width>=800){
@@ -28,8 +28,8 @@ internal sealed class CharacterWatcher : IDisposable
                         }else{previous=null;attempts=0;}
                     }
                 }
-                visible=panel;PanelChanged?.Invoke(visible);
-            }catch(Exception ex)when(ex is Win32Exception or ArgumentException or TesseractException){previous=null;attempts=0;visible=false;PanelChanged?.Invoke(false);}
+                PanelChanged?.Invoke(panel);
+            }catch(Exception ex)when(ex is Win32Exception or ArgumentException or TesseractException){previous=null;attempts=0;PanelChanged?.Invoke(false);}
             await Task.Delay(1000,stop.Token);}}
         catch(OperationCanceledException){}
         finally{reader?.Dispose();PanelChanged?.Invoke(false);}

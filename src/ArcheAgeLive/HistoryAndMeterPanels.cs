@@ -20,7 +20,7 @@ internal sealed class HistoryPanel : Overlay
     private Fight? selected;
     internal HistoryPanel(Shell app) : base(app, "ArcheAgeLive · Historique", 650)
     { Layout.Children.Add(Header("COMBATS · HISTORIQUE LOCAL", Ui.Icon("close", Close, "Fermer l’historique"))); var host = new Grid(); host.ColumnDefinitions.Add(new() { Width = new(170) }); host.ColumnDefinitions.Add(new()); host.Children.Add(new ScrollViewer { Content = list, MaxHeight = 490, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new(0,0,10,0) }); var d=new ScrollViewer { Content=detail, MaxHeight=490, VerticalScrollBarVisibility=ScrollBarVisibility.Auto }; Grid.SetColumn(d,1); host.Children.Add(d); Layout.Children.Add(host); Refresh(); }
-    internal void Refresh() { list.Children.Clear(); foreach (var f in OwnerApp.History) { var v=f; var b=Ui.Button($"{f.Started.LocalDateTime:dd/MM · HH:mm}\n{f.Dps:N1} DPS · {f.Hits.Count} coups",()=>{selected=v;ShowDetails();}); b.HorizontalContentAlignment=HorizontalAlignment.Left; list.Children.Add(b);} selected ??= OwnerApp.History.FirstOrDefault(); ShowDetails(); }
+    internal void Refresh() { list.Children.Clear(); foreach (var f in OwnerApp.History) { var b=Ui.Button($"{f.Started.LocalDateTime:dd/MM · HH:mm}\n{f.Dps:N1} DPS · {f.Hits.Count} coups",()=>{selected=f;ShowDetails();}); b.HorizontalContentAlignment=HorizontalAlignment.Left; list.Children.Add(b);} selected ??= OwnerApp.History.FirstOrDefault(); ShowDetails(); }
     internal void ShowFight(Fight fight) { selected=fight; ShowDetails(); }
     private void ShowDetails()
     { detail.Children.Clear(); if(selected==null){Ui.Label(detail,"Aucun combat enregistré","Les combats détectés automatiquement apparaîtront ici. Les 30 derniers combats non vides sont conservés.");return;} var f=selected;
@@ -40,7 +40,7 @@ internal sealed class HistoryPanel : Overlay
     private void SaveJson(Fight f)
     { var dialog=new SaveFileDialog{Title="Exporter le combat",Filter="Combat JSON|*.json",FileName=f.Id+".json"}; if(dialog.ShowDialog(this)==true){ try{File.WriteAllText(dialog.FileName,JsonSerializer.Serialize(f,new JsonSerializerOptions{WriteIndented=true}));}catch(Exception e){MessageBox.Show(this,e.Message,"Export impossible");}} }
     private void SaveImage(Fight f)
-    { var dialog=new SaveFileDialog{Title="Exporter un bilan lisible",Filter="Image PNG|*.png",FileName=f.Id+".png"}; if(dialog.ShowDialog(this)!=true)return; try{ var panel=new StackPanel(); var brand=Ui.Text("OBRONEX · ARCHEAGELIVE",14,"#B7C6EE"); panel.Children.Add(brand); Ui.Gap(panel,15); panel.Children.Add(Ui.Text(f.Character,26,"#EAF1FF")); var stats=Ui.Text($"{f.Dps:N1} DPS lu    ·    {f.Total:N0} dégâts\n{f.Hits.Count} coups · {f.Criticals} critiques · {f.Seconds:0.0}s",20,"#EAF1FF"); stats.Margin=new(0,12,0,15); panel.Children.Add(stats); panel.Children.Add(Ui.Text($"{f.Started.LocalDateTime:dd/MM/yyyy · HH:mm} · {f.Rejected} lecture(s) écartée(s)",12,"#ADBDD4")); Ui.Gap(panel,16);
+    { var dialog=new SaveFileDialog{Title="Exporter un bilan lisible",Filter="Image PNG|*.png",FileName=f.Id+".png"}; if(dialog.ShowDialog(this)!=true)return; try{ var panel=new StackPanel(); panel.Children.Add(Ui.Text("OBRONEX · ARCHEAGELIVE",14,"#B7C6EE")); Ui.Gap(panel,15); panel.Children.Add(Ui.Text(f.Character,26,"#EAF1FF")); var stats=Ui.Text($"{f.Dps:N1} DPS lu    ·    {f.Total:N0} dégâts\n{f.Hits.Count} coups · {f.Criticals} critiques · {f.Seconds:0.0}s",20,"#EAF1FF"); stats.Margin=new(0,12,0,15); panel.Children.Add(stats); panel.Children.Add(Ui.Text($"{f.Started.LocalDateTime:dd/MM/yyyy · HH:mm} · {f.Rejected} lecture(s) écartée(s)",12,"#ADBDD4")); Ui.Gap(panel,16);
       foreach(var h in f.Hits.OrderBy(h=>h.At).Take(60)){ var t=Ui.Text($"{h.At/1000.0,5:0.0}s     {(h.Critical?"CRITIQUE":"NORMAL"),-10}    {h.Value,8:N0}",15,h.Critical?"#ECD38C":"#E2EAF7"); t.FontFamily=new("Consolas");t.Margin=new(0,4,0,4);panel.Children.Add(t);} Ui.Gap(panel,16); var note=Ui.Text("Lecture visuelle solo · expérimentale · dégâts cachés potentiellement manqués.\n"+(f.Hits.Count>60?"60 premiers coups affichés · export JSON disponible pour le combat complet.":""),11,"#AABCD4"); note.TextWrapping=TextWrapping.Wrap; panel.Children.Add(note);
       var root=new Border{Width=720,Background=Ui.Brush("#111C2D"),Padding=new(32),CornerRadius=new(15),Child=panel}; root.Measure(new(720,double.PositiveInfinity)); root.Arrange(new(root.DesiredSize)); root.UpdateLayout(); var bitmap=new RenderTargetBitmap(720,(int)Math.Ceiling(root.ActualHeight),96,96,System.Windows.Media.PixelFormats.Pbgra32); bitmap.Render(root); var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(bitmap)); using var stream=File.Create(dialog.FileName); encoder.Save(stream); }catch(Exception e){MessageBox.Show(this,e.Message,"Export impossible");}
     }
@@ -84,7 +84,7 @@ internal sealed class MeterPanel : Overlay
     }
     internal void BuildHeader()
     {
-        if ((elapsed.Parent as Panel) is Panel old) old.Children.Remove(elapsed);
+        if (elapsed.Parent is Panel old) old.Children.Remove(elapsed);
         head.Child=null;
         elapsed.Margin=new(4,0,3,0);
         pause = Small(OwnerApp.Capture.Paused?"play":"pause",OwnerApp.Pause,"Pause / reprendre le relevé · Ctrl + Maj + P");
