@@ -7,8 +7,8 @@ internal sealed class HitTracker
         public double First, Last;
         public System.Drawing.Rectangle Box, FirstBox;
         public string Color = "";
-        public System.Collections.Generic.List<Digits.Reading> Votes = [];
-        public System.Collections.Generic.List<double> Times = [];
+        public List<Digits.Reading> Votes = [];
+        public List<double> Times = [];
 
         public Track(double at, Digits.Reading reading)
         {
@@ -20,19 +20,19 @@ internal sealed class HitTracker
         }
     }
 
-    private readonly System.Collections.Generic.List<Track> tracks = [];
+    private readonly List<Track> tracks = [];
     public record Hit(double At, int Value, bool Critical, int Samples, float Confidence);
-    public System.Collections.Generic.List<Hit> Hits { get; } = [];
+    public List<Hit> Hits { get; } = [];
     public int Uncertain => Rejections.Count;
     public int IgnoredSmall { get; private set; }
     public record Vote(int Value, int Samples, int HighConfidence, float AverageConfidence);
     public record Rejection(double At, double Span, string Reason, Vote[] Votes);
-    public System.Collections.Generic.List<Rejection> Rejections { get; } = [];
+    public List<Rejection> Rejections { get; } = [];
 
     // UI confirmation is visual, unlike the history consensus. The extra grey box a moment
     // before a floating number appears can make session persistence/overlap classification
     // differ briefly; require a stable visual group and let it gain history evidence later.
-    public System.Collections.Generic.IEnumerable<Hit> VisibleHits() => Hits.Concat(tracks.Where(VisibleConfirmation)
+    public IEnumerable<Hit> VisibleHits() => Hits.Concat(tracks.Where(VisibleConfirmation)
         .Select(t => new Hit(t.First, t.Votes[0].Value, t.Color=="gold", t.Votes.Count, t.Votes.Average(v=>v.Confidence))));
 
     public double? PendingActivity => tracks.Where(t =>
@@ -45,20 +45,20 @@ internal sealed class HitTracker
     // remains intact; only the idle Uncertain diagnostics are cleared.
     public void ResetIdleHistory()
     {
-        if (Hits.Count != 0) throw new System.InvalidOperationException("Cannot clear active combat history");
+        if (Hits.Count != 0) throw new InvalidOperationException("Cannot clear active combat history");
         Rejections.Clear(); IgnoredSmall=0;
         tracks.RemoveAll(t => t.Last - t.First > 1300);
     }
 
-    public void Observe(double now, System.Collections.Generic.IEnumerable<Digits.Reading> readings, bool allowNew=true)
+    public void Observe(double now, IEnumerable<Digits.Reading> readings, bool allowNew=true)
     {
         Expire(now);
-        var assigned = new System.Collections.Generic.HashSet<Track>();
-        var primary = new System.Collections.Generic.Dictionary<int, Track>();
+        var assigned = new HashSet<Track>();
+        var primary = new Dictionary<int, Track>();
         var all = readings.ToArray();
         var frame = all.Where(r => r.Value >= 10 && (allowNew || tracks.Any(t => t.Color == r.Color && t.Votes.Any(v => v.Value == r.Value)))).ToArray();
         foreach (var e in frame.SelectMany((r,i) => tracks.Where(t => t.Color==r.Color && (now-t.Last <= 400 || Updates(t,r,now))).Select(t => new {Index=i, Track=t,
-            Distance=System.Math.Sqrt(System.Math.Pow(t.Box.Left+t.Box.Width/2.0-r.Box.Left-r.Box.Width/2.0,2)+System.Math.Pow(t.Box.Top+t.Box.Height/2.0-r.Box.Top-r.Box.Height/2.0,2))}))
+            Distance=Math.Sqrt(Math.Pow(t.Box.Left+t.Box.Width/2.0-r.Box.Left-r.Box.Width/2.0,2)+Math.Pow(t.Box.Top+t.Box.Height/2.0-r.Box.Top-r.Box.Height/2.0,2))}))
             .Where(e => e.Distance <= 65 && (e.Distance <= 30 || e.Track.Votes.Count(v => v.Value==frame[e.Index].Value && v.Confidence>=0.8f)>=2 || !e.Track.Votes.Where(v=>v.Confidence>=0.8f).GroupBy(v=>v.Value).Any(g=>g.Count()>=3)))
             .OrderBy(e => e.Distance + (e.Track.Votes.Count(v => v.Value==frame[e.Index].Value && v.Confidence>=0.8f)>=1 ? 0 : 25)))
         {
